@@ -75,8 +75,9 @@ typedef struct {
     WCHAR szUserName[257], szPassword[257], szDomain[16];
 } RASCREDENTIALS;
 
-typedef void (*RasDialFunc2)(uintptr_t dwCallbackId, DWORD dwSubEntry, void *hrasconn,
-                             unsigned unMsg, DWORD rascs, DWORD dwError, DWORD dwExtendedError);
+// Returns nonzero to go on being notified, 0 to be told no more of this dial.
+typedef DWORD (*RasDialFunc2)(uintptr_t dwCallbackId, DWORD dwSubEntry, void *hrasconn,
+                              unsigned unMsg, DWORD rascs, DWORD dwError, DWORD dwExtendedError);
 
 // One line of the connections file.
 typedef struct { long handle; int state; char entry[NAME]; } conn;
@@ -196,8 +197,8 @@ static int authenticate(const char *user, const char *pass)
     return rc;
 }
 
-// Dials: each state goes to the connections file and the notifier, if any; at the end
-// the server's answer, RASCS_Connected or the error. Returns 0 or the error.
+// Dials: each state goes to the connections file and the notifier, if any, until it
+// returns 0; at the end the server's answer, RASCS_Connected or the error. Returns 0 or the error.
 static int dial(dial_job *d)
 {
     static const int progress[] = { 0 /* RASCS_OpenPort */, RASCS_ConnectDevice, RASCS_Authenticate };
@@ -205,7 +206,7 @@ static int dial(dial_job *d)
     for (i = 0; i < 3; i++)
     {
         put_conn(d->handle, progress[i], d->entry);
-        if (d->notify) d->notify(0, 0, (void *)d->handle, WM_RASDIALEVENT, progress[i], 0, 0);
+        if (d->notify && !d->notify(0, 0, (void *)d->handle, WM_RASDIALEVENT, progress[i], 0, 0)) d->notify = NULL;
     }
     rc = authenticate(d->user, d->pass);
     put_conn(d->handle, rc ? RASCS_Disconnected : RASCS_Connected, d->entry);

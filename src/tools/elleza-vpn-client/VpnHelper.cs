@@ -105,7 +105,7 @@ class VpnHelper
         public int dwIfIndex;
     }
 
-    private delegate void RasDialFunc2(
+    private delegate uint RasDialFunc2(
         IntPtr dwCallbackId, int dwSubEntry, IntPtr hrasconn,
         uint unMsg, int rascs, int dwError, int dwExtendedError);
 
@@ -117,16 +117,18 @@ class VpnHelper
     // Set when --no-eap-blob flag is passed (used for MS-CHAPv2 / PEAP)
     private static bool _skipEapBlob = false;
 
-    // Dial progress notifier: records state and signals on connect, disconnect or error
-    private static void OnDialEvent(IntPtr cbId, int sub, IntPtr hConn,
+    // Dial progress notifier: records state and signals on connect, disconnect or error;
+    // returns nonzero so that RasDialW goes on sending notifications
+    private static uint OnDialEvent(IntPtr cbId, int sub, IntPtr hConn,
                                     uint msg, int rascs, int error, int extError)
     {
         _state = rascs;
         Console.WriteLine("STATE:" + rascs + " ERR:" + error);
         Console.Out.Flush();
-        if (error != 0) { _error = error; _done = true; _event.Set(); return; }
+        if (error != 0) { _error = error; _done = true; _event.Set(); return 1; }
         if (rascs == RASCS_Connected)    { _done = true; _event.Set(); }
         if (rascs == RASCS_Disconnected) { _error = -1; _done = true; _event.Set(); }
+        return 1;
     }
 
     private static string GetPhonebook()
