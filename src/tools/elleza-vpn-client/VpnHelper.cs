@@ -14,7 +14,7 @@ using System.Text.RegularExpressions;
 /// stored, the entry is dialed through rasdial.exe; otherwise RasDialW is
 /// called with a RasDialFunc2 notifier, retrying once with a NULL notifier.
 ///
-/// Disconnect: EnumRasConnections to find the entry, then RasHangUpW.
+/// Disconnect: RasEnumConnectionsW to find the entry, then RasHangUpW.
 /// Falls back to rasdial.exe /disconnect if enumeration fails.
 /// </summary>
 class VpnHelper
