@@ -400,13 +400,13 @@ class VpnHelper
     static int Main(string[] args)
     {
         // Filter out optional flags before index-based access
-        var flagArgs = new System.Collections.Generic.List<string>();
+        var positionalArgs = new System.Collections.Generic.List<string>();
         foreach (var a in args)
         {
             if (a == "--no-eap-blob") _skipEapBlob = true;
-            else flagArgs.Add(a);
+            else positionalArgs.Add(a);
         }
-        args = flagArgs.ToArray();
+        args = positionalArgs.ToArray();
         if (args.Length < 2)
         {
             Console.WriteLine("Usage: VpnHelper <connect|disconnect|status> <entry> [server] [user] [pass] [--no-eap-blob]");
