@@ -256,25 +256,25 @@ class VpnHelper
             // RasDialFunc2 notifier; the password is passed in RASDIALPARAMS.
             IntPtr hConn = IntPtr.Zero;
             _done = false; _error = 0; _state = 0; _event.Reset();
-            RasDialFunc2 cb2 = new RasDialFunc2(OnDialEvent);
-            var gch2 = GCHandle.Alloc(cb2);
+            RasDialFunc2 notifier = new RasDialFunc2(OnDialEvent);
+            var notifierHandle = GCHandle.Alloc(notifier);
             try
             {
                 Console.WriteLine("DIALING...");
                 Console.Out.Flush();
-                int rc2 = RasDialW(IntPtr.Zero, phonebook, ref rasDialParams,
-                                   0x00000002, cb2, ref hConn);
-                if (rc2 != 0)
+                int rc = RasDialW(IntPtr.Zero, phonebook, ref rasDialParams,
+                                  0x00000002, notifier, ref hConn);
+                if (rc != 0)
                 {
-                    Console.WriteLine("DIAL_INIT_ERR:" + rc2);
+                    Console.WriteLine("DIAL_INIT_ERR:" + rc);
                     if (hConn != IntPtr.Zero) RasHangUpW(hConn);
                     hConn = IntPtr.Zero;
                     // Final retry with NULL callback as last resort
-                    rc2 = RasDialW(IntPtr.Zero, phonebook, ref rasDialParams,
-                                   0x00000000, null, ref hConn);
-                    if (rc2 != 0)
+                    rc = RasDialW(IntPtr.Zero, phonebook, ref rasDialParams,
+                                  0x00000000, null, ref hConn);
+                    if (rc != 0)
                     {
-                        Console.WriteLine("DIAL_ERR:" + rc2);
+                        Console.WriteLine("DIAL_ERR:" + rc);
                         if (hConn != IntPtr.Zero) RasHangUpW(hConn);
                         return 1;
                     }
@@ -293,12 +293,12 @@ class VpnHelper
                 // Notifier never signaled — poll RasGetConnectStatusW
                 if (!signaled)
                 {
-                    var st2 = new RASCONNSTATUS();
-                    st2.dwSize = Marshal.SizeOf(typeof(RASCONNSTATUS));
-                    st2.localEndPointAddr  = new byte[16];
-                    st2.remoteEndPointAddr = new byte[16];
-                    RasGetConnectStatusW(hConn, ref st2);
-                    if (st2.rasconnstate == RASCS_Connected)
+                    var st = new RASCONNSTATUS();
+                    st.dwSize = Marshal.SizeOf(typeof(RASCONNSTATUS));
+                    st.localEndPointAddr  = new byte[16];
+                    st.remoteEndPointAddr = new byte[16];
+                    RasGetConnectStatusW(hConn, ref st);
+                    if (st.rasconnstate == RASCS_Connected)
                     { Console.WriteLine("CONNECTED"); return 0; }
                     Console.WriteLine("TIMEOUT");
                     if (hConn != IntPtr.Zero) RasHangUpW(hConn);
@@ -307,7 +307,7 @@ class VpnHelper
                 Console.WriteLine("UNKNOWN_STATE:" + _state);
                 return 1;
             }
-            finally { gch2.Free(); }
+            finally { notifierHandle.Free(); }
         }
     }
 
